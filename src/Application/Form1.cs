@@ -11,7 +11,7 @@ namespace BrisaBex;
 
 public partial class Form1 : Form
 {
-    private const string WallpaperApiUrl = "https://valvinor.example/api/random-wallpaper";
+    private static string WallpaperApiUrl => Environment.GetEnvironmentVariable("VALVINOR_API_URL") ?? "https://valvinor.example/api/random-wallpaper";
 
     private readonly NotifyIcon _trayIcon;
     private readonly HttpClient _httpClient = new();
@@ -157,7 +157,12 @@ public partial class Form1 : Form
         }
     }
 
-    protected override void SetVisibleCore(bool value) => base.SetVisibleCore(false);
+    protected override void SetVisibleCore(bool value)
+    {
+        // Al primo Show il form si carica (su Mono timer ed Esci lo richiedono), poi resta nascosto
+        if (value && !Created) base.SetVisibleCore(true);
+        base.SetVisibleCore(false);
+    }
 
     protected override void OnFormClosing(FormClosingEventArgs e)
     {
